@@ -1,0 +1,10 @@
+using System.Net.WebSockets;
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+
+namespace SyneRen.Core.Relay;
+
+/// <summary>
+/// IsFinal separates a final transcript segment from a partial update.
+/// </summary>
+public sealed record StreamingTranscriptEvent(string Text, bool IsFinal);
