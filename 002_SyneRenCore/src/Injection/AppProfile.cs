@@ -37,3 +37,6 @@ public sealed class CompatMatch
     [JsonPropertyName("class_name")] public string? ClassName { get; init; }
     [JsonPropertyName("title_contains")] public string? TitleContains { get; init; }
 }
+
+/// <summary>What "Report this app" sends: the app that refused the text and what was tried.</summary>
+public sealed record AppProfile(string ProcessName, string WindowClass, string[] StrategiesTried);

@@ -14,7 +14,7 @@ public sealed class NullMeetingApiClient : IMeetingApiClient
     /// </summary>
     public Task<string> UploadAsync(
         MeetingUploadRequest request,
-        IProgress<(long Sent, long Total)>? progress = null,
+        IProgress<(long bytesSent, long totalBytes)>? progress = null,
         CancellationToken ct = default)
         => Task.FromResult(string.Empty);
 
@@ -24,12 +24,12 @@ public sealed class NullMeetingApiClient : IMeetingApiClient
     /// </summary>
     public Task<MeetingResult> GetStatusAsync(string meetingId, CancellationToken ct = default)
         => Task.FromResult(new MeetingResult(
-            MeetingId: meetingId,
+            Id: meetingId,
             Status: "complete",
             Title: "Meeting",
-            Summary: null,
-            ActionItemsJson: null,
-            ConfidenceScoresJson: null));
+            Transcript: null,
+            Notes: null,
+            ErrorMessage: null));
 
     /// <summary>
     /// An empty list, never null, so callers can enumerate without a check.

@@ -1,0 +1,6 @@
+namespace SyneRen.Core.Interfaces;
+
+public interface IModifierWatchdog : IDisposable
+{
+    void Start();
+}

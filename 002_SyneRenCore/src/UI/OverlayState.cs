@@ -1,0 +1,5 @@
+namespace SyneRen.Core.UI;
+
+public enum OverlayState { Hidden, Recording, Transcribing, Success, Failure }
+
+public enum TrayState { Idle, Recording, Transcribing, Error }
