@@ -146,6 +146,8 @@ internal sealed class Pcm16MonoConverter
 
     public Pcm16MonoConverter(WaveFormat source)
     {
+        // WASAPI mix formats are WAVE_FORMAT_EXTENSIBLE, which NAudio's converters don't read.
+        if (source is WaveFormatExtensible extensible) source = extensible.ToStandardWaveFormat();
         _input = new BufferedWaveProvider(source) { DiscardOnBufferOverflow = true, ReadFully = false };
         ISampleProvider samples = _input.ToSampleProvider();
         if (source.Channels == 2) samples = samples.ToMono();
