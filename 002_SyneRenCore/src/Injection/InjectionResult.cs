@@ -6,4 +6,6 @@ public sealed record InjectionResult(InjectionOutcome Outcome, string ProcessNam
 {
     public static InjectionResult Ok(string strategyUsed, string processName = "") =>
         new(InjectionOutcome.Success, processName, strategyUsed);
+
+    public static InjectionResult Failed(string processName) => new(InjectionOutcome.Failed, processName, "");
 }
