@@ -120,7 +120,7 @@ internal static class DependencyInjection
 
         services.AddHttpClient("syneren-auth", c =>
         {
-            c.BaseAddress = new Uri("https://api.voicetype.example");
+            c.BaseAddress = new Uri(Environment.GetEnvironmentVariable("SYNEREN_API_URL") ?? "https://api.voicetype.example");
             // Fails when the client is first created if the base address is ever changed to a
             // non-https scheme.
             if (c.BaseAddress.Scheme != Uri.UriSchemeHttps)
@@ -134,7 +134,7 @@ internal static class DependencyInjection
 
         services.AddHttpClient("syneren", c =>
         {
-            c.BaseAddress = new Uri("https://api.voicetype.example");
+            c.BaseAddress = new Uri(Environment.GetEnvironmentVariable("SYNEREN_API_URL") ?? "https://api.voicetype.example");
             if (c.BaseAddress.Scheme != Uri.UriSchemeHttps)
                 throw new InvalidOperationException("syneren HttpClient must use https://");
             c.Timeout = TimeSpan.FromSeconds(30);

@@ -86,7 +86,7 @@ public sealed class StreamingTranscriber : IStreamingTranscriber, IAsyncDisposab
         }
 
         var ws = new ClientWebSocket();
-        var uri = new Uri("wss://whisper.example/transcribe/stream");
+        var uri = new Uri(Environment.GetEnvironmentVariable("SYNEREN_WHISPER_URL") ?? "wss://whisper.example/transcribe/stream");
         try
         {
             using var connectCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
