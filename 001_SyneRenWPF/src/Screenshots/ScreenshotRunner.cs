@@ -116,10 +116,10 @@ internal static class ScreenshotRunner
             (OverlayState.Recording, null, "overlay-recording", true),   // prefillWave for visible animation
             (OverlayState.Transcribing, null, "overlay-transcribing", false),
             (OverlayState.Success, null, "overlay-success", false),
-            (OverlayState.InjectionFailed, new InjectionFailedEventArgs(
-                ProcessName: "notepad.exe",
-                WindowTitle: "Edit",
-                AttemptedStrategies: new[] { "SendInput", "WmChar", "Clipboard" }), "overlay-failed", false),
+            (OverlayState.Failure, new InjectionFailedEventArgs(
+                processName: "notepad.exe",
+                windowClass: "Edit",
+                strategiesTried: new[] { "SendInput", "WmChar", "Clipboard" }), "overlay-failed", false),
         };
 
         // Each overlay state gets its own view model and window, so state from one render never
@@ -260,7 +260,7 @@ internal static class ScreenshotRunner
 
         private sealed class StubMeetingApiClient : IMeetingApiClient
         {
-            public Task<string> UploadAsync(MeetingUploadRequest request, IProgress<(long sent, long total)>? progress = null, System.Threading.CancellationToken ct = default) => Task.FromResult("stub-meeting-id");
+            public Task<string> UploadAsync(MeetingUploadRequest request, IProgress<(long bytesSent, long totalBytes)>? progress = null, System.Threading.CancellationToken ct = default) => Task.FromResult("stub-meeting-id");
             public Task<MeetingResult> GetStatusAsync(string meetingId, System.Threading.CancellationToken ct = default) => Task.FromResult(new MeetingResult(meetingId, "complete", "Meeting"));
             public Task<IReadOnlyList<MeetingSummary>> GetMeetingsAsync(System.Threading.CancellationToken ct = default) => Task.FromResult<IReadOnlyList<MeetingSummary>>(Array.Empty<MeetingSummary>());
             public Task DeleteMeetingAsync(string meetingId, System.Threading.CancellationToken ct = default) => Task.CompletedTask;
