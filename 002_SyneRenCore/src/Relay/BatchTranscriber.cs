@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
+using NAudio.Wave;
 using SyneRen.Core.Interfaces;
 
 namespace SyneRen.Core.Relay;
@@ -73,17 +74,13 @@ public sealed class BatchTranscriber : IBatchTranscriber
         }
     }
 
-    /// <summary>Prefixes the PCM with the 44-byte RIFF header of 16 kHz mono 16-bit PCM.</summary>
+    /// <summary>The PCM as a WAV file of 16 kHz mono 16-bit PCM.</summary>
     private static byte[] ToWav(byte[] pcm16)
     {
-        using var ms = new MemoryStream(44 + pcm16.Length);
-        using (var w = new BinaryWriter(ms))
-        {
-            w.Write("RIFF"u8); w.Write(36 + pcm16.Length); w.Write("WAVE"u8);
-            w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
-            w.Write(16000); w.Write(16000 * 2); w.Write((short)2); w.Write((short)16);
-            w.Write("data"u8); w.Write(pcm16.Length); w.Write(pcm16);
-        }
+        var ms = new MemoryStream(44 + pcm16.Length);
+        using (var wav = new WaveFileWriter(ms, new WaveFormat(16000, 16, 1)))
+            wav.Write(pcm16, 0, pcm16.Length);
+        // ToArray still works once the writer has closed the stream.
         return ms.ToArray();
     }
 
