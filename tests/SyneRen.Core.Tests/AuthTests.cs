@@ -120,6 +120,21 @@ public class AuthTests
     }
 
     [Fact]
+    public async Task Expired_session_whose_refresh_cannot_connect_is_handed_out_unchanged()
+    {
+        _http.Respond = _ => throw new HttpRequestException("No connection could be made");
+        var stored = Session(TimeSpan.FromMinutes(-1));
+        var auth = NewAuth(stored);
+
+        Assert.Equal(stored, await auth.GetSessionAsync());
+
+        Assert.Single(_http.Requests);
+        Assert.Equal(stored, _store.Session);
+        Assert.False(auth.NeedsReAuth);
+        Assert.Equal(0, _reAuths);
+    }
+
+    [Fact]
     public async Task Sign_out_forgets_session_and_email_without_ReAuthRequired()
     {
         var auth = NewAuth(Session(TimeSpan.FromHours(1)));

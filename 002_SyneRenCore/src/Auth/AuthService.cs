@@ -34,6 +34,8 @@ public sealed class AuthService : IAuthService
     /// <summary>
     /// Null when never signed in or signed out. An expired session the server won't refresh is
     /// dropped as in <see cref="InvalidateSessionAsync"/>, so ReAuthRequired is raised once.
+    /// When the refresh gets no answer (no connection or timeout) the held session is handed
+    /// out unchanged; the next call that reaches the server settles it.
     /// </summary>
     public async Task<AuthSession?> GetSessionAsync()
     {
@@ -41,7 +43,12 @@ public sealed class AuthService : IAuthService
         if (session is null || session.ExpiresAt - DateTimeOffset.UtcNow > RefreshMargin)
             return session;
 
-        var refreshed = await TryRefreshAsync().ConfigureAwait(false);
+        AuthSession? refreshed;
+        try { refreshed = await TryRefreshAsync().ConfigureAwait(false); }
+        catch (Exception e) when (e is HttpRequestException { StatusCode: null } or TaskCanceledException)
+        {
+            return session;
+        }
         if (refreshed is not null) return refreshed;
         // A refusal near expiry still leaves the current JWT usable until it runs out.
         if (session.ExpiresAt > DateTimeOffset.UtcNow) return session;

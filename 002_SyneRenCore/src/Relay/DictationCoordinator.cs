@@ -22,6 +22,7 @@ namespace SyneRen.Core.Relay
 
         private readonly EventHandler<nint>  _onRecordingStarted;
         private readonly EventHandler        _onRecordingStopped;
+        private readonly EventHandler        _onRecordingCancelled;
         private readonly EventHandler<byte[]> _onAudioFrame;
 
         /// <summary>
@@ -41,7 +42,7 @@ namespace SyneRen.Core.Relay
         private nint _pressHwnd;
 
         // Tracks whether we are inside a recording window (between RecordingStarted and
-        // RecordingStopped).  Audio frames that arrive outside that window are discarded.
+        // RecordingStopped or RecordingCancelled).  Audio frames that arrive outside that window are discarded.
         private volatile bool _isRecording;
 
         // PCM16 frames captured since the last RecordingStarted event.
@@ -69,6 +70,7 @@ namespace SyneRen.Core.Relay
             // instances that were subscribed.
             _onRecordingStarted = OnRecordingStarted;
             _onRecordingStopped = OnRecordingStopped;
+            _onRecordingCancelled = OnRecordingCancelled;
             _onAudioFrame       = OnAudioFrame;
 
             // Wire capture → frame buffer
@@ -80,6 +82,7 @@ namespace SyneRen.Core.Relay
             // Wire hook → coordinator
             _hook.RecordingStarted += _onRecordingStarted;
             _hook.RecordingStopped += _onRecordingStopped;
+            _hook.RecordingCancelled += _onRecordingCancelled;
         }
 
         // ------------------------------------------------------------------
@@ -201,6 +204,17 @@ namespace SyneRen.Core.Relay
             }, TaskScheduler.Default);
         }
 
+        private void OnRecordingCancelled(object? sender, EventArgs e)
+        {
+            // A tap or Cancel() closes the window with nothing transcribed.
+            lock (_frameLock)
+            {
+                _isRecording = false;
+                _frames.Clear();
+            }
+            _log.LogInformation("DictationCoordinator: recording window cancelled");
+        }
+
         private void OnAudioFrame(object? sender, byte[] frame)
         {
             // Cheap unlocked check to drop frames between presses; the lock below still guards the
@@ -314,6 +328,7 @@ namespace SyneRen.Core.Relay
         {
             _hook.RecordingStarted -= _onRecordingStarted;
             _hook.RecordingStopped -= _onRecordingStopped;
+            _hook.RecordingCancelled -= _onRecordingCancelled;
             _capture.DataAvailable -= _onAudioFrame;
             // Unsubscribing before Stop ensures no late frame or hook event reaches a disposed
             // coordinator's handlers.
