@@ -42,7 +42,8 @@ namespace SyneRen.Core.Relay
         private nint _pressHwnd;
 
         // Tracks whether we are inside a recording window (between RecordingStarted and
-        // RecordingStopped or RecordingCancelled).  Audio frames that arrive outside that window are discarded.
+        // RecordingStopped or RecordingCancelled).  Audio frames that arrive outside that
+        // window are discarded.
         private volatile bool _isRecording;
 
         // PCM16 frames captured since the last RecordingStarted event.
