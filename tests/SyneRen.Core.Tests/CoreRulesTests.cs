@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using SyneRen.Core.Audio;
 using SyneRen.Core.Injection;
 using SyneRen.Core.Interfaces;
@@ -45,6 +47,29 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void ScrubbingLogger_hands_the_sink_no_raw_secret_in_an_exception_or_its_inner_exceptions()
+    {
+        var sink = new CapturingLogger();
+        var log = new ScrubbingLogger(sink, "test");
+
+        log.LogError(new InvalidOperationException("refresh failed for jane@mail.example"), "failed");
+        log.LogError(new Exception("outer", new Exception("header Bearer abc123")), "failed");
+
+        Assert.All(sink.Exceptions, ex => Assert.DoesNotContain("jane@mail.example", ex!.ToString()));
+        Assert.DoesNotContain("abc123", sink.Exceptions[1]!.ToString());
+        Assert.Contains("[EMAIL_REDACTED]", sink.Exceptions[0]!.ToString());
+    }
+
+    private sealed class CapturingLogger : ILogger
+    {
+        public List<Exception?> Exceptions { get; } = new();
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
+            Exceptions.Add(exception);
+    }
+
+    [Fact]
     public async Task LiveTranscript_joins_finals_replaces_partials_and_pumps_the_mixed_audio()
     {
         var mic = new FakeCapture();
@@ -71,16 +96,67 @@ public class CoreRulesTests
         Assert.Equal(5, updates);
     }
 
+    [Fact]
+    public async Task LiveTranscript_raises_Error_when_the_pump_cannot_send_audio()
+    {
+        var mic = new FakeCapture();
+        var streaming = new FakeStreaming { SendFailure = new IOException("socket reset") };
+        var live = new LiveTranscriptCoordinator(new AudioMixer(mic, new FakeCapture()), streaming);
+        string? error = null;
+        live.Error += (_, message) => error = message;
+
+        Assert.True(await live.StartAsync("en-GB"));
+        mic.Emit(Pcm.Constant(5, 160));
+        await Pcm.Until(() => error is not null);
+        await live.StopAsync();
+    }
+
+    [Fact]
+    public async Task StreamingTranscriber_decodes_a_character_split_across_two_frames()
+    {
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start();
+        var url = $"127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/";
+        port.Stop();
+        using var server = new System.Net.HttpListener();
+        server.Prefixes.Add("http://" + url);
+        server.Start();
+        var serve = Task.Run(async () =>
+        {
+            var ws = (await (await server.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            await ws.ReceiveAsync(new byte[4096], default);
+            var message = System.Text.Encoding.UTF8.GetBytes("""{"type":"final","text":"café"}""");
+            var split = message.Length - 3;
+            await ws.SendAsync(message.AsMemory(0, split), System.Net.WebSockets.WebSocketMessageType.Text, false, default);
+            await ws.SendAsync(message.AsMemory(split), System.Net.WebSockets.WebSocketMessageType.Text, true, default);
+        });
+
+        Environment.SetEnvironmentVariable("SYNEREN_WHISPER_URL", "ws://" + url + "transcribe/stream");
+        try
+        {
+            await using var transcriber = new StreamingTranscriber(new FakeAuth(), NullLogger<StreamingTranscriber>.Instance);
+            string? text = null;
+            transcriber.TranscriptReceived += (_, e) => text = e.Text;
+            Assert.True(await transcriber.ConnectAsync("en-GB"));
+            await serve;
+            await Pcm.Until(() => text is not null);
+            Assert.Equal("café", text);
+        }
+        finally { Environment.SetEnvironmentVariable("SYNEREN_WHISPER_URL", null); }
+    }
+
     private sealed class FakeStreaming : IStreamingTranscriber
     {
         public int BytesSent;
         public bool Ended;
+        public Exception? SendFailure;
         public bool IsConnected => true;
         public event EventHandler<StreamingTranscriptEvent>? TranscriptReceived;
         public event EventHandler<string>? StreamError { add { } remove { } }
         public Task<bool> ConnectAsync(string language, CancellationToken ct = default) => Task.FromResult(true);
         public Task SendAudioAsync(ReadOnlyMemory<byte> pcm16, CancellationToken ct = default)
         {
+            if (SendFailure is not null) throw SendFailure;
             Interlocked.Add(ref BytesSent, pcm16.Length);
             return Task.CompletedTask;
         }

@@ -107,31 +107,37 @@ public sealed class ScrubbingLogger : ILogger
     }
 
     /// <summary>
-    /// If the exception message itself contains tokens, create a scrubbed copy.
-    /// This is a best-effort step — stack traces are not rewritten.
+    /// If the exception message, or that of an inner exception, contains tokens, create a scrubbed
+    /// copy. This is a best-effort step — stack traces are not rewritten.
     /// </summary>
     private static Exception ScrubException(Exception ex)
     {
-        // Only the message is scrubbed; the stack trace and inner exceptions are passed on
+        // The message and the inner exceptions are scrubbed; the stack trace is passed on
         // unchanged.
         string scrubbedMsg = Scrub(ex.Message);
-        // An unchanged message keeps the original exception so its type stays visible to sinks.
-        if (scrubbedMsg == ex.Message)
+        var scrubbedInner = ex.InnerException is null ? null : ScrubException(ex.InnerException);
+        // An unchanged message and inner chain keep the original exception so its type stays
+        // visible to sinks.
+        if (scrubbedMsg == ex.Message && scrubbedInner == ex.InnerException)
             return ex;
 
         // Wrap in a sentinel exception so the inner logger receives the clean message.
-        return new ScrubbedException(scrubbedMsg, ex);
+        return new ScrubbedException(scrubbedMsg, scrubbedInner, ex.StackTrace);
     }
 
     /// <summary>Thin wrapper that carries the scrubbed message.</summary>
     private sealed class ScrubbedException : Exception
     {
+        private readonly string? _stackTrace;
+
         /// <summary>
-        /// The original is kept as the inner exception, so a sink that prints inner exceptions
-        /// still shows the raw message.
+        /// Only the scrubbed inner chain is kept, never the original, so a sink that prints inner
+        /// exceptions shows no raw message; the original's stack trace is carried over.
         /// </summary>
-        public ScrubbedException(string message, Exception inner)
-            : base(message, inner) { }
+        public ScrubbedException(string message, Exception? inner, string? stackTrace)
+            : base(message, inner) => _stackTrace = stackTrace;
+
+        public override string? StackTrace => _stackTrace;
     }
 }
 

@@ -110,6 +110,7 @@ public sealed class LiveTranscriptCoordinator : IAsyncDisposable
         catch (Exception ex)
         {
             _log.LogWarning(ex, "LiveTranscriptCoordinator: audio pump ended on error");
+            Error?.Invoke(this, ex.Message);
         }
     }
 

@@ -46,6 +46,9 @@ namespace SyneRen.Core.Relay
         // window are discarded.
         private volatile bool _isRecording;
 
+        // The mic-unavailable message reported at the last key-down, repeated at its key-up.
+        private string? _startError;
+
         // PCM16 frames captured since the last RecordingStarted event.
         private readonly List<byte[]> _frames = new();
         private readonly object _frameLock = new();
@@ -106,7 +109,8 @@ namespace SyneRen.Core.Relay
                 _log.LogWarning("DictationCoordinator: mic is reconnecting on keydown — {Msg}", micMsg);
                 _hook.NotifyTranscriptionError(micMsg);
                 // Returning here leaves _isRecording false, so the following RecordingStopped sees
-                // no frames and reports a second "no audio" error.
+                // no frames and reports this message again rather than a generic "no audio" one.
+                _startError = micMsg;
                 return;
             }
 
@@ -119,6 +123,7 @@ namespace SyneRen.Core.Relay
                 _capture.Start();
             }
 
+            _startError = null;
             // Drain the frame buffer and open the window.
             lock (_frameLock)
             {
@@ -162,9 +167,9 @@ namespace SyneRen.Core.Relay
                 // LastOpenError carries the error from the last failed open attempt
                 // so we can show a precise message rather than the generic fallback.
                 var diag = _capture.LastOpenError;
-                string msg = diag is { Length: > 0 }
+                string msg = _startError ?? (diag is { Length: > 0 }
                     ? $"No audio — mic failed to open: {_capture.LastOpenError}"
-                    : "No audio captured — check Windows Settings → Privacy → Microphone";
+                    : "No audio captured — check Windows Settings → Privacy → Microphone");
                 _log.LogWarning(
                     "DictationCoordinator: no audio captured (IsCapturing={Cap}, IsReconnecting={Recon}, LastError={Err})",
                     _capture.IsCapturing, _capture.IsReconnecting, _capture.LastOpenError ?? "none");

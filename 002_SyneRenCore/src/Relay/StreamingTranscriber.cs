@@ -224,12 +224,16 @@ public sealed class StreamingTranscriber : IStreamingTranscriber, IAsyncDisposab
         if (s is null) return;
         var buffer = new byte[8192];
         var sb = new StringBuilder();
+        // One decoder per message keeps a character whose bytes straddle two reads whole.
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
         try
         {
             while (!ct.IsCancellationRequested && s.State == WebSocketState.Open)
             {
                 sb.Clear();
+                decoder.Reset();
                 WebSocketReceiveResult? result;
                 do
                 {
@@ -242,7 +246,7 @@ public sealed class StreamingTranscriber : IStreamingTranscriber, IAsyncDisposab
                         return;
                     }
                     if (result.MessageType == WebSocketMessageType.Text)
-                        sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                        sb.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
                     // Ignore binary frames from the server — whisper doesn't send them.
                 } while (!result.EndOfMessage);
 
