@@ -65,6 +65,8 @@ public static class Program
         {
             foreach (var proc in Process.GetProcessesByName(name))
             {
+                // Disposed on every path, our own process included, so no handle stays open.
+                using var owned = proc;
                 if (proc.Id == self) continue;
                 // Ending the whole tree also stops any child processes of the old copy.
                 try { proc.Kill(entireProcessTree: true); }

@@ -164,15 +164,15 @@ public partial class MeetingNotesWindow : Window
             // headings like "### " stay in the body as ordinary lines.
             if (line.StartsWith("## "))
             {
-                if (current is not null)
+                // Text before the first heading gets a "Notes" section of its own.
+                var body = string.Join('\n', buffer).Trim();
+                if (current is not null || body.Length > 0)
                 {
-                    result.Add((current, string.Join('\n', buffer).Trim()));
+                    result.Add((current ?? "Notes", body));
                 }
                 // StartsWith guarantees at least three characters, so the slice cannot fail. Trim
                 // also strips a trailing '\r' left by splitting on '\n' alone.
                 current = line[3..].Trim();
-                // Any lines gathered before the first heading are discarded here and appear in no
-                // section once a heading exists.
                 buffer.Clear();
             }
             else

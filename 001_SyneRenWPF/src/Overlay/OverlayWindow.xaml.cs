@@ -242,8 +242,9 @@ public sealed partial class OverlayWindow : Window, SyneRen.Core.Interfaces.IOve
 
         if (outgoing is not null)
         {
-            // Fade out the outgoing panel, then on completion fade in the new one.
-            FadeOut(outgoing, () => FadeIn(newPanel!, state));
+            // Fade out the outgoing panel, then on completion fade in the new one, unless a later
+            // transition has made another panel active in the meantime.
+            FadeOut(outgoing, () => { if (_activePanel == newPanel) FadeIn(newPanel!, state); });
             return;
         }
 

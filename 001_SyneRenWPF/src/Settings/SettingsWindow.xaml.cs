@@ -62,8 +62,9 @@ public partial class SettingsWindow : Window
         var vk = KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
         // _captureKeys holds the keys still down while _comboKeys collects every key pressed. The
         // combo is committed only once the last key is released, so pressing Win then Ctrl and
-        // releasing both yields both keys.
-        _captureKeys.Remove(vk);
+        // releasing both yields both keys. A key pressed before capture began is not in
+        // _captureKeys, and its release is ignored.
+        if (!_captureKeys.Remove(vk)) return;
         // Commit when all released.
         if (_captureKeys.Count == 0 && _vm.IsCapturing)
         {
