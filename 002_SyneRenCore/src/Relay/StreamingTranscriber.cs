@@ -224,7 +224,7 @@ public sealed class StreamingTranscriber : IStreamingTranscriber, IAsyncDisposab
         if (s is null) return;
         var buffer = new byte[8192];
         var sb = new StringBuilder();
-        // One decoder per message keeps a character whose bytes straddle two reads whole.
+        // The decoder, reset for each message, keeps a character whose bytes straddle two reads whole.
         var decoder = Encoding.UTF8.GetDecoder();
         var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
