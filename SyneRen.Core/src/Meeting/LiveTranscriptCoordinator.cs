@@ -7,7 +7,7 @@ using SyneRen.Core.Relay;
 namespace SyneRen.Core.Meeting;
 
 /// <summary>
-/// Phase 7 — glues <see cref="AudioMixer"/> + <see cref="IStreamingTranscriber"/> for one
+/// Glues <see cref="AudioMixer"/> + <see cref="IStreamingTranscriber"/> for one
 /// live-meeting recording session.
 ///
 /// Lifecycle (host owns it; one instance per recording cycle):

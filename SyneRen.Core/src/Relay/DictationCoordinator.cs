@@ -7,7 +7,7 @@ using SyneRen.Core.Interfaces;
 namespace SyneRen.Core.Relay
 {
     /// <summary>
-    /// Orchestrates the full Stage 1 dictation pipeline:
+    /// Orchestrates the full dictation pipeline:
     /// hotkey → audio capture → transcription → text injection → usage increment.
     /// </summary>
     public sealed class DictationCoordinator : IDisposable

@@ -8,7 +8,7 @@ using SyneRen.Core.Interfaces;
 namespace SyneRen.Core.Relay;
 
 /// <summary>
-/// Phase 7 — live streaming WebSocket. Implements <see cref="IStreamingTranscriber"/> by
+/// Live streaming WebSocket. Implements <see cref="IStreamingTranscriber"/> by
 /// wrapping <see cref="ClientWebSocket"/> against the whisper host's
 /// <c>/transcribe/stream</c> endpoint.
 ///
