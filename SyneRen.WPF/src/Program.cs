@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using SyneRen.Core.Logging;

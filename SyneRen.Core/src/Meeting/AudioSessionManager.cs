@@ -1,8 +1,3 @@
-using Microsoft.Extensions.Logging;
-using Microsoft.Win32;
-using NAudio.CoreAudioApi;
-using NAudio.CoreAudioApi.Interfaces;
-
 namespace SyneRen.Core.Meeting;
 
 /// <summary>

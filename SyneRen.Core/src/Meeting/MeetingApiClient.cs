@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SyneRen.Core.Auth;
 using SyneRen.Core.Interfaces;
 
 namespace SyneRen.Core.Meeting;

@@ -1,7 +1,3 @@
-using System.Net.WebSockets;
-using System.Text.Json;
-using Microsoft.Extensions.Logging;
-
 namespace SyneRen.Core.Relay;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
-using System.Windows;
 using System.Windows.Forms;
 using SyneRen.Core.Interfaces;
 using SyneRen.Core.UI;
