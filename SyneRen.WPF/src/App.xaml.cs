@@ -187,15 +187,15 @@ public partial class App : Application
         // GetService returns null for unregistered types, so each missing service is skipped. The
         // Sentry handle is disposed after these, so failures during disposal can still be
         // captured.
-        Services?.GetService<Core.Relay.DictationCoordinator>()?.Dispose();
+        Services?.GetService<DictationCoordinator>()?.Dispose();
         Services?.GetService<Core.Hotkey.GlobalHook>()?.Dispose();
         Services?.GetService<Core.Audio.MicCapture>()?.Dispose();
         Services?.GetService<Core.Audio.LoopbackCapture>()?.Dispose();
-        Services?.GetService<SyneRen.Core.Interfaces.IModifierWatchdog>()?.Dispose();
-        Services?.GetService<SyneRen.Core.UI.MeetingViewModel>()?.Dispose();
+        Services?.GetService<IModifierWatchdog>()?.Dispose();
+        Services?.GetService<MeetingViewModel>()?.Dispose();
         Services?.GetService<TrayController>()?.Dispose();
-        Services?.GetService<SyneRen.Core.UI.OverlayViewModel>()?.Dispose();
-        Services?.GetService<SyneRen.Core.UI.TrayViewModel>()?.Dispose();
+        Services?.GetService<OverlayViewModel>()?.Dispose();
+        Services?.GetService<TrayViewModel>()?.Dispose();
         _sentryHandle?.Dispose();
         base.OnExit(e);
     }

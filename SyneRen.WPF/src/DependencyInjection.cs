@@ -71,7 +71,7 @@ internal static class DependencyInjection
         // connections follow this singleton's lifetime.
         services.AddSingleton<IStreamingTranscriber>(sp => new StreamingTranscriber(
             sp.GetRequiredService<IAuthService>(),
-            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<StreamingTranscriber>>(),
+            sp.GetRequiredService<ILogger<StreamingTranscriber>>(),
             NewClient()));
         services.AddSingleton<MeetingViewModel>();
 
@@ -147,27 +147,27 @@ internal static class DependencyInjection
     /// Falls back to the default config when the file is missing, unreadable, not valid JSON, or
     /// holds non-integer entries.
     /// </summary>
-    private static Core.Hotkey.HotkeyConfig LoadHotkeyConfig()
+    private static HotkeyConfig LoadHotkeyConfig()
     {
         string cfgPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "SyneRen", "config.json");
-        if (!File.Exists(cfgPath)) return new Core.Hotkey.HotkeyConfig();
+        if (!File.Exists(cfgPath)) return new HotkeyConfig();
         try
         {
             var json = File.ReadAllText(cfgPath);
-            using var doc = System.Text.Json.JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             if (doc.RootElement.TryGetProperty("hotkey_vk_codes", out var arr))
             {
                 // ToHashSet drops repeats, so an array of three entries with one repeated yields
                 // two keys and still passes. Two equal entries yield one key and fall back to the
                 // default.
                 var keys = arr.EnumerateArray().Select(e => e.GetInt32()).ToHashSet();
-                if (keys.Count >= 2) return new Core.Hotkey.HotkeyConfig { ComboKeys = keys };
+                if (keys.Count >= 2) return new HotkeyConfig { ComboKeys = keys };
             }
         }
         catch { }
-        return new Core.Hotkey.HotkeyConfig();
+        return new HotkeyConfig();
     }
 
     /// <summary>

@@ -115,7 +115,7 @@ public sealed class MeetingApiClient : IMeetingApiClient, IDisposable
 
         // Wrap the stream so HttpClient can call us back as bytes are sent
         var content = new ProgressStreamContent(file, request.FileSizeBytes, byteProgress);
-        content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("audio/wav");
+        content.Headers.ContentType = new MediaTypeHeaderValue("audio/wav");
 
         using var multipart = new MultipartFormDataContent();
         multipart.Add(content, "audio", Path.GetFileName(request.FilePath));
@@ -244,7 +244,7 @@ public sealed class MeetingApiClient : IMeetingApiClient, IDisposable
             return null;
 
         var el = notesJson.Value;
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
 
         // Summary
         AppendSection(sb, "Summary", GetJsonString(el, "summary"));
@@ -266,7 +266,7 @@ public sealed class MeetingApiClient : IMeetingApiClient, IDisposable
         return sb.Length > 0 ? sb.ToString().TrimEnd() : null;
     }
 
-    private static void AppendSection(System.Text.StringBuilder sb, string heading, string? content)
+    private static void AppendSection(StringBuilder sb, string heading, string? content)
     {
         // Missing or whitespace-only content leaves out the heading as well.
         if (string.IsNullOrWhiteSpace(content)) return;

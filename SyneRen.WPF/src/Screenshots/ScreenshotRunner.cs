@@ -78,7 +78,7 @@ internal static class ScreenshotRunner
         {
             // A fresh view model per account state, so each dashboard shows only its own
             // AccountInfo. It is disposed after the capture.
-            var vm = new DashboardViewModel(new StubAccountService(info), new SyneRen.Core.History.NullTranscriptionHistory(), new SyneRen.Core.Meeting.NullMeetingApiClient());
+            var vm = new DashboardViewModel(new StubAccountService(info), new SyneRen.Core.History.NullTranscriptionHistory(), new NullMeetingApiClient());
             // RefreshAsync must finish before the window is built, so the first render already
             // shows the account data.
             await vm.RefreshAsync(default);
@@ -168,7 +168,7 @@ internal static class ScreenshotRunner
         var height = (int)(window.ActualHeight * scale);
         // Math.Max(1, …) keeps the size at least 1 pixel, since RenderTargetBitmap rejects a zero
         // size when a window has no actual size.
-        var bmp = new RenderTargetBitmap(Math.Max(1, width), Math.Max(1, height), dpi, dpi, System.Windows.Media.PixelFormats.Pbgra32);
+        var bmp = new RenderTargetBitmap(Math.Max(1, width), Math.Max(1, height), dpi, dpi, PixelFormats.Pbgra32);
         bmp.Render(window);
 
         var encoder = new PngBitmapEncoder();
@@ -235,7 +235,7 @@ internal static class ScreenshotRunner
                 mic,
                 loopback,
                 new StubMeetingApiClient(),
-                new SyneRen.Core.Meeting.AudioSessionManager(),
+                new AudioSessionManager(),
                 new StubGlobalHook(),
                 new StubConflictDialogService(),
                 new StubAccountService(new AccountInfo("stub@mail.example", "active", 0, int.MaxValue, false, null, false)),
@@ -252,18 +252,18 @@ internal static class ScreenshotRunner
             public bool IsConnected => false;
             public event EventHandler<SyneRen.Core.Relay.StreamingTranscriptEvent>? TranscriptReceived { add { } remove { } }
             public event EventHandler<string>? StreamError { add { } remove { } }
-            public Task<bool> ConnectAsync(string language, System.Threading.CancellationToken ct = default) => Task.FromResult(false);
-            public Task SendAudioAsync(ReadOnlyMemory<byte> pcm16, System.Threading.CancellationToken ct = default) => Task.CompletedTask;
-            public Task EndStreamAsync(System.Threading.CancellationToken ct = default) => Task.CompletedTask;
-            public System.Threading.Tasks.ValueTask DisposeAsync() => System.Threading.Tasks.ValueTask.CompletedTask;
+            public Task<bool> ConnectAsync(string language, CancellationToken ct = default) => Task.FromResult(false);
+            public Task SendAudioAsync(ReadOnlyMemory<byte> pcm16, CancellationToken ct = default) => Task.CompletedTask;
+            public Task EndStreamAsync(CancellationToken ct = default) => Task.CompletedTask;
+            public ValueTask DisposeAsync() => ValueTask.CompletedTask;
         }
 
         private sealed class StubMeetingApiClient : IMeetingApiClient
         {
-            public Task<string> UploadAsync(MeetingUploadRequest request, IProgress<(long bytesSent, long totalBytes)>? progress = null, System.Threading.CancellationToken ct = default) => Task.FromResult("stub-meeting-id");
-            public Task<MeetingResult> GetStatusAsync(string meetingId, System.Threading.CancellationToken ct = default) => Task.FromResult(new MeetingResult(meetingId, "complete", "Meeting"));
-            public Task<IReadOnlyList<MeetingSummary>> GetMeetingsAsync(System.Threading.CancellationToken ct = default) => Task.FromResult<IReadOnlyList<MeetingSummary>>(Array.Empty<MeetingSummary>());
-            public Task DeleteMeetingAsync(string meetingId, System.Threading.CancellationToken ct = default) => Task.CompletedTask;
+            public Task<string> UploadAsync(MeetingUploadRequest request, IProgress<(long bytesSent, long totalBytes)>? progress = null, CancellationToken ct = default) => Task.FromResult("stub-meeting-id");
+            public Task<MeetingResult> GetStatusAsync(string meetingId, CancellationToken ct = default) => Task.FromResult(new MeetingResult(meetingId, "complete", "Meeting"));
+            public Task<IReadOnlyList<MeetingSummary>> GetMeetingsAsync(CancellationToken ct = default) => Task.FromResult<IReadOnlyList<MeetingSummary>>(Array.Empty<MeetingSummary>());
+            public Task DeleteMeetingAsync(string meetingId, CancellationToken ct = default) => Task.CompletedTask;
         }
 
         private sealed class StubConflictDialogService : IConflictDialogService
@@ -272,8 +272,8 @@ internal static class ScreenshotRunner
             /// Both confirmations return false, declining any stop-dictation or abandon-upload
             /// prompt.
             /// </summary>
-            public Task<bool> ConfirmStopDictationAsync(System.Threading.CancellationToken ct = default) => Task.FromResult(false);
-            public Task<bool> ConfirmAbandonUploadAsync(System.Threading.CancellationToken ct = default) => Task.FromResult(false);
+            public Task<bool> ConfirmStopDictationAsync(CancellationToken ct = default) => Task.FromResult(false);
+            public Task<bool> ConfirmAbandonUploadAsync(CancellationToken ct = default) => Task.FromResult(false);
         }
     }
 
@@ -281,7 +281,7 @@ internal static class ScreenshotRunner
     {
         private readonly AccountInfo _info;
         public StubAccountService(AccountInfo info) => _info = info;
-        public Task<AccountInfo?> GetAccountInfoAsync(System.Threading.CancellationToken ct = default) => Task.FromResult<AccountInfo?>(_info);
+        public Task<AccountInfo?> GetAccountInfoAsync(CancellationToken ct = default) => Task.FromResult<AccountInfo?>(_info);
     }
 
     private sealed class StubAuthService : IAuthService
@@ -294,9 +294,9 @@ internal static class ScreenshotRunner
         /// passes during capture.
         /// </summary>
         public Task<AuthSession> GetSessionAsync() => Task.FromResult(new AuthSession("demo.user@mail.example", "stub-jwt", DateTimeOffset.UtcNow.AddHours(1)));
-        public Task RequestOtpAsync(string email, System.Threading.CancellationToken ct = default) => Task.CompletedTask;
-        public Task<AuthSession> VerifyOtpAsync(string email, string otp, System.Threading.CancellationToken ct = default) => Task.FromResult(new AuthSession(email, "stub-jwt", DateTimeOffset.UtcNow.AddHours(1)));
-        public Task<AuthSession?> TryRefreshAsync(System.Threading.CancellationToken ct = default) => Task.FromResult<AuthSession?>(new AuthSession("demo.user@mail.example", "stub-jwt", DateTimeOffset.UtcNow.AddHours(1)));
+        public Task RequestOtpAsync(string email, CancellationToken ct = default) => Task.CompletedTask;
+        public Task<AuthSession> VerifyOtpAsync(string email, string otp, CancellationToken ct = default) => Task.FromResult(new AuthSession(email, "stub-jwt", DateTimeOffset.UtcNow.AddHours(1)));
+        public Task<AuthSession?> TryRefreshAsync(CancellationToken ct = default) => Task.FromResult<AuthSession?>(new AuthSession("demo.user@mail.example", "stub-jwt", DateTimeOffset.UtcNow.AddHours(1)));
         public Task InvalidateSessionAsync() => Task.CompletedTask;
         public Task SignOutAsync() => Task.CompletedTask;
         public Task<string?> GetStoredEmailAsync() => Task.FromResult<string?>("demo.user@mail.example");
@@ -325,8 +325,8 @@ internal static class ScreenshotRunner
     private sealed class StubInjectionEngine : IInjectionEngine
     {
         public event EventHandler<InjectionFailedEventArgs>? InjectionFailed;
-        public Task<SyneRen.Core.Injection.InjectionResult> InjectAsync(string text, nint targetHwnd, System.Threading.CancellationToken ct = default)
-            => Task.FromResult(SyneRen.Core.Injection.InjectionResult.Ok("Stub"));
+        public Task<InjectionResult> InjectAsync(string text, nint targetHwnd, CancellationToken ct = default)
+            => Task.FromResult(InjectionResult.Ok("Stub"));
     }
 
     /// <summary>
