@@ -25,9 +25,7 @@ public sealed partial class OverlayWindow : Window, SyneRen.Core.Interfaces.IOve
     /// itself are kept.
     /// </summary>
     private const int GWL_EXSTYLE = -20;
-    private const int WS_EX_TOOLWINDOW = 0x00000080;
-    private const int WS_EX_NOACTIVATE = 0x08000000;
-    private const int OverlayExStyles = WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE;
+    private const int OverlayExStyles = WindowExStyle.OverlayRequired;
 
     private readonly OverlayViewModel _vm;
     private UIElement? _activePanel;
