@@ -14,16 +14,16 @@ public static class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        // Screenshot mode: render a window to PNG and exit
+        // Screenshot mode: render the windows to PNG and exit
         if (args.Length >= 2 && args[0] == "--screenshot")
         {
             Screenshots.ScreenshotRunner.Run(args[1]);
             return;
         }
-        // Demo mode: inject fake state and render a specific UI state
-        if (args.Length >= 2 && args[0] == "--demo" && int.TryParse(args[1], out var demoState))
+        // Demo mode: show the overlay with synthetic audio for the given number of seconds
+        if (args.Length >= 2 && args[0] == "--demo" && int.TryParse(args[1], out var demoSeconds))
         {
-            Screenshots.ScreenshotRunner.RunDemo(demoState);
+            Screenshots.ScreenshotRunner.RunDemo(demoSeconds);
             return;
         }
 
